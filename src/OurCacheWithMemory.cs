@@ -20,6 +20,7 @@ using Velneto.RISr2.Lib.LogWriter;
 using Velneto.RISr2.Lib.util;
 using Velneto.RISr2.Lib;
 using System.Configuration;
+using CacheImplementation;
 
 #region CacheKeyFileImporter
 namespace CacheImplementation
@@ -278,7 +279,8 @@ namespace CacheImplementation
                         // someone corrupted the file system cache..
                         // remove the others... this will break them in other threads - but they will figure it out later...
                         IsolatedStorageFile store = IsolatedStorageFile.GetStore(GetIsolatedStorageScope(), (Type)null, (Type)null);
-                        PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+                        PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
+                            ?? store.GetType().GetProperty("Root", BindingFlags.NonPublic | BindingFlags.Instance); // Mono names it Root
                         string path = propInfo.GetValue(store, null) as string;
                         Directory.Delete(path + "..\\..\\", true);
                         mCache = GetCacheByUrl(CurentCacheName);
@@ -409,7 +411,8 @@ namespace CacheImplementation
                 var scope = OurCacheManager.GetIsolatedStorageScope();
 
                 IsolatedStorageFile store = IsolatedStorageFile.GetStore(scope, (Type)null, (Type)null);
-                PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+                PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
+                    ?? store.GetType().GetProperty("Root", BindingFlags.NonPublic | BindingFlags.Instance); // Mono names it Root
                 string path = propInfo.GetValue(store, null) as string;
                 basePath = path;
             }

@@ -1,6 +1,4 @@
-using Velneto.RISr2.ConfigManager;
 using Velneto.RISr2.Datastore;
-using Velneto.RISr2.Interfaces;
 using log4net;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
