@@ -1,22 +1,16 @@
 using System;
-using System.Runtime.CompilerServices;
+using System.Threading;
 using CacheImplementation;
 using Xunit;
 
 public class HoldObjectInMemoryTests
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    static WeakReference HeldObject()
+    // runs on a thread of its own, so no stack slot of the test's thread keeps the object (Mono scans stacks conservatively)
+    static void OnThread(ThreadStart work)
     {
-        object held = new byte[1000];
-        HoldObjectInMemory.HoldObject(5, held);
-        return new WeakReference(held);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    static void Release(WeakReference reference)
-    {
-        HoldObjectInMemory.Release(reference.Target);
+        Thread thread = new Thread(work);
+        thread.Start();
+        thread.Join();
     }
 
     static void Collect()
@@ -29,11 +23,17 @@ public class HoldObjectInMemoryTests
     [Fact]
     public void HeldObjectSurvivesCollectionUntilReleased()
     {
-        WeakReference reference = HeldObject();
+        WeakReference reference = null;
+        OnThread(() =>
+        {
+            object held = new byte[1000];
+            HoldObjectInMemory.HoldObject(5, held);
+            reference = new WeakReference(held);
+        });
         Collect();
         Assert.True(reference.IsAlive);
 
-        Release(reference);
+        OnThread(() => HoldObjectInMemory.Release(reference.Target));
         Collect();
         Assert.False(reference.IsAlive);
     }
