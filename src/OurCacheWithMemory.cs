@@ -397,6 +397,8 @@ namespace CacheImplementation
         {
             IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
             PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+            if (propInfo == null)
+                return ""; // Mono has no RootDirectory and keeps no older per-domain store to clear
             string path = propInfo.GetValue(store, null) as string;
             path = path + ("..\\..\\");
             return path;
@@ -517,7 +519,7 @@ namespace CacheImplementation
                 return File.ReadAllText(cacheurlfile);
             }
             else
-                return "";
+                return null;
         }
 
         private static bool? ignoreRoaming;

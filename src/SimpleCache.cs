@@ -552,7 +552,8 @@ namespace CacheImplementation
 
 
         /// <summary>
-        /// Stops listening for changes on the tables of the previously stored version of a DataSet.
+        /// Stops listening for changes on the tables of the previously stored version of a DataSet,
+        /// and listens on the tables of the DataSet being stored, so edits to them are rejected.
         /// </summary>
         /// <param name="index">cache key</param>
         /// <param name="value">the object being stored</param>
@@ -576,8 +577,7 @@ namespace CacheImplementation
                         return;
                     if (oldDs != null)
                     {
-                        // Handlers are only detached here and never attached in this method, so
-                        // unsubscribing delegates that were not added is harmless.
+                        // The previous DataSet under this key is let go and may be edited again.
                         foreach (DataTable dt in oldDs.Tables)
                         {
                             dt.RowChanging -= new DataRowChangeEventHandler(dt_RowChanging);
@@ -586,6 +586,13 @@ namespace CacheImplementation
                             dt.TableNewRow -= new DataTableNewRowEventHandler(dt_TableNewRow);
                         }
                     }
+                }
+                foreach (DataTable dt in wDataSet.Tables)
+                {
+                    dt.RowChanging += new DataRowChangeEventHandler(dt_RowChanging);
+                    dt.RowDeleting += new DataRowChangeEventHandler(dt_RowDeleting);
+                    dt.TableClearing += new DataTableClearEventHandler(dt_TableClearing);
+                    dt.TableNewRow += new DataTableNewRowEventHandler(dt_TableNewRow);
                 }
             }
 
