@@ -300,8 +300,7 @@ namespace CacheImplementation
             if (wCache.Contains(index.ToString()))
             {
                 t = wCache[index.ToString()];
-                // The timestamp is written while only a read lock is held. Concurrent Gets can
-                // therefore write lastObjectAccess at the same time.
+                // The timestamp is written under the upgradeable lock, which one Get holds at a time.
                 lastObjectAccess[index.ToString()] = DateTime.Now;
                 #region LISTEN FOR LOCAL CHANGES
                 /* LISTEN FOR POSSIBLE CACHE CHANGES */
@@ -320,8 +319,7 @@ namespace CacheImplementation
 
                 t = EncryptedDataStore.ReadEncFile(index, out v);
                 // A value read back from the file store is pushed into the in-memory tiers, so
-                // later reads skip the file. This mutates shared dictionaries while only a read
-                // lock is held.
+                // later reads skip the file.
                 StoreInIsolatedStorage(index, t);
             }
 
@@ -337,14 +335,15 @@ namespace CacheImplementation
         /// <returns></returns>
         object Get(object index)
         {
-            lck.EnterReadLock();
+            // Upgradeable, as in Add: a read also writes the shared tiers and may store the startup list.
+            lck.EnterUpgradeableReadLock();
             try
             {
                 return Get(index, true);
             }
             finally
             {
-                lck.ExitReadLock();
+                lck.ExitUpgradeableReadLock();
             }
         }
 
@@ -628,9 +627,7 @@ namespace CacheImplementation
         /// </summary>
         public static void StartStartupLog()
         {
-            // The start time is only set when it is already something other than MaxValue.
-            // Starting from the initial MaxValue, this leaves DtStart unchanged.
-            if (DtStart != DateTime.MaxValue)//--can only run once after a reset
+            if (DtStart == DateTime.MaxValue)//--can only run once after a reset
                 DtStart = DateTime.Now;
         }
 
@@ -692,9 +689,8 @@ namespace CacheImplementation
                         keys.Add(key);
                     }
 
-                    // This goes through the indexer and takes the write lock. If it runs from
-                    // LogStartupAccess inside Get, while a read or upgradeable lock is held, the
-                    // non-recursive lock throws LockRecursionException.
+                    // This goes through the indexer and takes the write lock. From LogStartupAccess
+                    // inside Get or Add, that upgrades the upgradeable lock the caller holds.
                     this["typical-STARTUP_OBJECTS"] = keys;
                     // Setting this to null stops any further recording, both in LogStartupAccess
                     // and in repeated calls to this method.

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using CacheImplementation;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
@@ -160,6 +162,26 @@ public class SimpleCacheTests
 
         List<object> keys = (List<object>)cache["typical-STARTUP_OBJECTS"];
         Assert.Equal(new object[] { "first", "second" }, keys.ToArray());
+    }
+
+    [Fact]
+    public void StartedLogIsWrittenByTheFirstReadAfter1500Seconds()
+    {
+        string url;
+        SimpleCache cache = Fresh(out url);
+        FieldInfo start = typeof(SimpleCache).GetField("DtStart", BindingFlags.NonPublic | BindingFlags.Static);
+        SimpleCache.StartStartupLog();
+        try
+        {
+            cache.GetData("early");
+            start.SetValue(null, ((DateTime)start.GetValue(null)).AddSeconds(-1501)); // 1501 seconds pass
+            cache.GetData("late");
+        }
+        finally
+        {
+            start.SetValue(null, DateTime.MaxValue);
+        }
+        Assert.Equal(new object[] { "early" }, ((List<object>)cache["typical-STARTUP_OBJECTS"]).ToArray());
     }
 
     [Fact]
