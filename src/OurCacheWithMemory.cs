@@ -187,27 +187,27 @@ namespace CacheImplementation
                         }
                         ((Hashtable)ObjectsByExpiryTimeStamp[position.Ticks])[obj] = string.Empty;
                     }
-                }
 
-                long n = Now.Ticks;
-                List<long> datesToRemove = new List<long>();
-                foreach (long time in ObjectsByExpiryTimeStamp.Keys)
-                {
-                    Hashtable ht = (Hashtable)ObjectsByExpiryTimeStamp[time];
-
-                    if (ht.Count == 0 || time < n)
+                    long n = Now.Ticks;
+                    List<long> datesToRemove = new List<long>();
+                    foreach (long time in ObjectsByExpiryTimeStamp.Keys)
                     {
-                        // get rid of the inworking
-                        foreach (object data in ((Hashtable)ObjectsByExpiryTimeStamp[time]).Keys)
+                        Hashtable ht = (Hashtable)ObjectsByExpiryTimeStamp[time];
+
+                        if (ht.Count == 0 || time < n)
                         {
-                            whichLongTheObjectIsAlreadyIn.Remove(data);
+                            // get rid of the inworking
+                            foreach (object data in ((Hashtable)ObjectsByExpiryTimeStamp[time]).Keys)
+                            {
+                                whichLongTheObjectIsAlreadyIn.Remove(data);
+                            }
+                            datesToRemove.Add(time);
                         }
-                        datesToRemove.Add(time);
                     }
-                }
-                foreach (long time in datesToRemove)
-                {
-                    ObjectsByExpiryTimeStamp.Remove(time);
+                    foreach (long time in datesToRemove)
+                    {
+                        ObjectsByExpiryTimeStamp.Remove(time);
+                    }
                 }
             } // finish lock every thng because there is a problem in the keys when they are removed and another thread adds this object in with a new key at the same time
         }

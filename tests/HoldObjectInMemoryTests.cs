@@ -37,4 +37,32 @@ public class HoldObjectInMemoryTests
         Collect();
         Assert.False(reference.IsAlive);
     }
+
+    [Fact]
+    public void ThreadsHoldDifferentObjectsAtOnce()
+    {
+        Exception failure = null;
+        ThreadStart work = () =>
+        {
+            try
+            {
+                for (int i = 0; i < 20000; i++)
+                {
+                    object held = new object();
+                    HoldObjectInMemory.HoldObject(1 + i % 3000, held);
+                    HoldObjectInMemory.Release(held);
+                }
+            }
+            catch (Exception e)
+            {
+                failure = e;
+            }
+        };
+        Thread first = new Thread(work), second = new Thread(work);
+        first.Start();
+        second.Start();
+        first.Join();
+        second.Join();
+        Assert.Null(failure);
+    }
 }
