@@ -560,9 +560,12 @@ namespace Velneto.RISr2.Datastore
                 return;
             foreach (string s in Directory.GetFiles(folder))
             {
-                if (FileLockByKey.ContainsKey(s) == false)
+                lock (lockObject)
                 {
-                    FileLockByKey[s] = new object();
+                    if (FileLockByKey.ContainsKey(s) == false)
+                    {
+                        FileLockByKey[s] = new object();
+                    }
                 }
             }
             foreach (string s in Directory.GetDirectories(folder))
@@ -609,7 +612,7 @@ namespace Velneto.RISr2.Datastore
         {
             string path = GetPath();
             string key = index.ToString().Length.ToString() + index;
-            if (countByFile.ContainsKey(path + index + ".cshdat"))
+            if (IsQueuedForWriting(path + index + ".cshdat"))
             {
                 return true;
             }
@@ -784,7 +787,11 @@ namespace Velneto.RISr2.Datastore
             }
             finally
             {
-                tBackgroundEncrypt = null;
+                lock (countByFile)
+                {
+                    if (tBackgroundEncrypt == Thread.CurrentThread) // a writer started since then keeps its reference
+                        tBackgroundEncrypt = null;
+                }
             }
         }
 
@@ -1027,7 +1034,7 @@ namespace Velneto.RISr2.Datastore
 
         private static byte[] DecryptFile(string sInputFilename, string sKey)
         {
-            while (countByFile.ContainsKey(sInputFilename))
+            while (IsQueuedForWriting(sInputFilename))
             {
                 System.Console.WriteLine("Waiting for " + sInputFilename + " to finish writing to disk");
                 Thread.Sleep(10);
@@ -1035,8 +1042,11 @@ namespace Velneto.RISr2.Datastore
                 {
                     lock (countByFile)
                     {
-                        tBackgroundEncrypt = new Thread(new ThreadStart(BackGroundEncryp));
-                        tBackgroundEncrypt.Start();
+                        if (tBackgroundEncrypt == null)
+                        {
+                            tBackgroundEncrypt = new Thread(new ThreadStart(BackGroundEncryp));
+                            tBackgroundEncrypt.Start();
+                        }
                     }
                 }
             }
@@ -1102,6 +1112,15 @@ namespace Velneto.RISr2.Datastore
 
         #endregion
 
+        // the writer thread changes countByFile, so others read it under its lock
+        private static bool IsQueuedForWriting(string filename)
+        {
+            lock (countByFile)
+            {
+                return countByFile.ContainsKey(filename);
+            }
+        }
+
         private static object GetLockObject(object key)
         {
             string skey = "";
@@ -1109,18 +1128,15 @@ namespace Velneto.RISr2.Datastore
             {
                 skey = key.ToString();
             }
-            if (FileLockByKey.ContainsKey(skey) == false)
+            lock (lockObject)
             {
-                lock (lockObject)
+                if (FileLockByKey.ContainsKey(skey) == false)
                 {
-                    if (FileLockByKey.ContainsKey(skey) == false)
-                    {
-                        FileLockByKey[skey] = new object();
-                    }
+                    FileLockByKey[skey] = new object();
                 }
-            }
 
-            return FileLockByKey[skey];
+                return FileLockByKey[skey];
+            }
         }
 
         internal static void Remove(object key)
