@@ -591,6 +591,7 @@ namespace Velneto.RISr2.Datastore
         {
             bool rvalue = true;
             string path = GetPath();
+            WaitUntilAllCacheWritingIsFinished(); // a queued write would bring its file back
 
             foreach (string s in Directory.GetFiles(path))
             {
@@ -1143,6 +1144,7 @@ namespace Velneto.RISr2.Datastore
         {
             string path = GetPath();
             string theKey = key.ToString().Length.ToString() + key;
+            WaitUntilAllCacheWritingIsFinished(); // a queued write would bring the file back
 
             lock (GetLockObject(path + key + ".cshdat"))
             {

@@ -35,6 +35,12 @@ public class SimpleCacheTests
         return SimpleCache.Init(url);
     }
 
+    // a value whose background write takes a while
+    static List<string> Slow()
+    {
+        return Enumerable.Range(0, 100000).Select(i => i.ToString()).ToList();
+    }
+
     static DataSet People()
     {
         DataSet ds = new DataSet("people");
@@ -117,7 +123,9 @@ public class SimpleCacheTests
         Assert.Equal(600, ((string)cache["large"]).Length);
 
         EncryptedDataStore.WaitUntilAllCacheWritingIsFinished();
+        cache["unwritten"] = Slow();
         cache.Flush();
+        Assert.Null(cache["unwritten"]);
         Assert.Null(cache["small"]);
         Assert.Null(cache["large"]);
         Assert.False(EncryptedDataStore.Exists("large"));
@@ -140,7 +148,10 @@ public class SimpleCacheTests
         cache.Remove("gone-large");
         cache.RemoveAllThatStartWith("pre-", "pre-keep");
         Assert.False(cache.Contains("gone-large"));
+        cache["gone-unwritten"] = Slow();
+        cache.Remove("gone-unwritten");
         cache = Reopen(url);
+        Assert.Null(cache["gone-unwritten"]);
         Assert.Null(cache["gone-small"]);
         Assert.Null(cache["gone-large"]);
         Assert.Null(cache["pre-a"]);
