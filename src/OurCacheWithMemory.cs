@@ -57,7 +57,9 @@ namespace CacheImplementation
             // if we need to do the import
             if (!File.Exists(targetFile))
             {
-                ProtectedKey key = KeyManager.RestoreKey(File.Open(keyImportFile, FileMode.Open, FileAccess.Read), KEYIMPORTFILE_PW, DataProtectionScope.LocalMachine);
+                ProtectedKey key;
+                using (FileStream keyImportStream = File.Open(keyImportFile, FileMode.Open, FileAccess.Read))
+                    key = KeyManager.RestoreKey(keyImportStream, KEYIMPORTFILE_PW, DataProtectionScope.LocalMachine);
 
                 // open the file for writing     
                 using (FileStream fileStream = File.Open(targetFile, FileMode.Create))
@@ -161,7 +163,7 @@ namespace CacheImplementation
                     // Be careful about MAx values - becasuse DateTime.Max and dateTime.MaxValue break this.
                     TimeSpan Minutes = Now.AddMinutes(minutes).Subtract(BaseDate);
                     int mm = (int)Minutes.TotalMinutes;
-                    mm += mm % 3;
+                    mm += (3 - mm % 3) % 3;
 
                     DateTime position = BaseDate.AddMinutes(mm);
                     if (originalExpiaryDate == position.Ticks)
@@ -283,7 +285,7 @@ namespace CacheImplementation
                             ?? store.GetType().GetProperty("Root", BindingFlags.NonPublic | BindingFlags.Instance); // Mono names it Root
                         string path = propInfo.GetValue(store, null) as string;
                         Directory.Delete(path + "..\\..\\", true);
-                        mCache = GetCacheByUrl(CurentCacheName);
+                        mCache = GetCacheByUrl(url);
                     }
                     mStrPrevUrl = url;
                 }
@@ -427,7 +429,7 @@ namespace CacheImplementation
         private static CacheManager TakeRandomCache(string url)
         {
             Random r = new Random((int)DateTime.Now.Ticks);
-            int i = r.Next(2);
+            int i = r.Next(3);
             mCache = CacheFactory.GetCacheManager("R2ICache" + i.ToString());
             CurentCacheName = "R2ICache" + i.ToString();
             if (File.Exists(CurentCacheName + ".cache"))

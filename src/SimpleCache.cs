@@ -397,9 +397,9 @@ namespace CacheImplementation
             if (obj == null)
             {
                 //--if it exists with nulls from before then do clean it out
-                if (Contains(index.ToString(), true))
+                if (Contains(index, true))
                 {
-                    Remove(index.ToString(),true);
+                    Remove(index,true);
                 }
             }
             if (obj != null)
