@@ -4,7 +4,6 @@ using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
 using System;
 using System.Collections;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Runtime.Serialization.Formatters.Binary;
