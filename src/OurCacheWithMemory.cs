@@ -134,8 +134,8 @@ namespace CacheImplementation
 
 
 
-            long tnowwait = Stopwatch.GetTimestamp() - Ticks;
-            if (tnowwait > 0.8 * (double)System.Diagnostics.Stopwatch.Frequency)
+            long sinceNowWasSet = Stopwatch.GetTimestamp() - Ticks;
+            if (sinceNowWasSet > 0.8 * (double)System.Diagnostics.Stopwatch.Frequency)
             {
                 Ticks = Stopwatch.GetTimestamp();
                 Now = DateTime.Now;
@@ -161,8 +161,8 @@ namespace CacheImplementation
                     // to avoid looking through too many expify times - we round up to every three minutes.
                     // So to get that we figure out anyway many minutes from BaseDate and then round up (three minutes)
                     // Be careful about MAx values - becasuse DateTime.Max and dateTime.MaxValue break this.
-                    TimeSpan Minutes = Now.AddMinutes(minutes).Subtract(BaseDate);
-                    int mm = (int)Minutes.TotalMinutes;
+                    TimeSpan sinceBaseDate = Now.AddMinutes(minutes).Subtract(BaseDate);
+                    int mm = (int)sinceBaseDate.TotalMinutes;
                     mm += (3 - mm % 3) % 3;
 
                     DateTime position = BaseDate.AddMinutes(mm);
@@ -214,24 +214,24 @@ namespace CacheImplementation
             } // finish lock every thng because there is a problem in the keys when they are removed and another thread adds this object in with a new key at the same time
         }
 
-        public static void Release(object p)
+        public static void Release(object obj)
         {
-            if (p == null)
+            if (obj == null)
             {
                 return;
             }
 
-            object key = whichLongTheObjectIsAlreadyIn[p];
+            object key = whichLongTheObjectIsAlreadyIn[obj];
             if (key != null)
             {
                 lock (ObjectsByExpiryTimeStamp)
                 {
-                    whichLongTheObjectIsAlreadyIn.Remove(p);
+                    whichLongTheObjectIsAlreadyIn.Remove(obj);
                     Hashtable ht = (Hashtable)ObjectsByExpiryTimeStamp[key];
                     if (ht != null)
                     {
-                        ht.Remove(p);
-                        while (ht.ContainsKey(p)) ht.Remove(p);
+                        ht.Remove(obj);
+                        while (ht.ContainsKey(obj)) ht.Remove(obj);
                     }
                 }
             }
@@ -705,14 +705,14 @@ namespace Velneto.RISr2.Datastore
                 theQueue.Add(new object[] { value, sOutputFilename, sKey });
                 if (tBackgroundEncrypt == null)
                 {
-                    tBackgroundEncrypt = new Thread(new ThreadStart(BackGroundEncryp));
+                    tBackgroundEncrypt = new Thread(new ThreadStart(BackgroundEncrypt));
                     tBackgroundEncrypt.Start();
                 }
             }
             return true;
         }
 
-        static void BackGroundEncryp()
+        static void BackgroundEncrypt()
         {
             
             try
@@ -744,7 +744,7 @@ namespace Velneto.RISr2.Datastore
                     }
                     catch (Exception e)
                     {
-                        lookupLogger.Error(string.Format("Exception occured during BackGroundEncryp. Exception: {0}", e.ToString()));
+                        lookupLogger.Error(string.Format("Exception occured during BackgroundEncrypt. Exception: {0}", e.ToString()));
                         System.Console.WriteLine("Unable to cache item " + (string)items[1]);
                         lock (GetLockObject((string)items[1]))
                         {
@@ -786,7 +786,7 @@ namespace Velneto.RISr2.Datastore
             }
             catch (Exception e)
             {
-                lookupLogger.Error(string.Format("Exception occured during BackGroundEncryp. Exception: {0}", e.ToString()));
+                lookupLogger.Error(string.Format("Exception occured during BackgroundEncrypt. Exception: {0}", e.ToString()));
             }
             finally
             {
@@ -839,12 +839,12 @@ namespace Velneto.RISr2.Datastore
                         ICryptoTransform desencrypt = DES.CreateEncryptor();
 
                         //Create DES stream for encryption
-                        CryptoStream cryptostreamDecr = new CryptoStream(fsEncrypted, desencrypt,
+                        CryptoStream cryptostreamEncr = new CryptoStream(fsEncrypted, desencrypt,
                                                                           CryptoStreamMode.Write);
 
-                        using (cryptostreamDecr)
+                        using (cryptostreamEncr)
                         {
-                            cryptostreamDecr.Write(bytearrayinput, 0, bytearrayinput.Length);
+                            cryptostreamEncr.Write(bytearrayinput, 0, bytearrayinput.Length);
                         }
                         desencrypt.Dispose();
                         DES.Clear();
@@ -861,13 +861,13 @@ namespace Velneto.RISr2.Datastore
 
         private static string CompressPath(string sOutputFilename)
         {
-            Int32 lastsrot = sOutputFilename.LastIndexOf("\\");
-            while (sOutputFilename[lastsrot] == '\\' && lastsrot > 0)
+            Int32 lastSlash = sOutputFilename.LastIndexOf("\\");
+            while (sOutputFilename[lastSlash] == '\\' && lastSlash > 0)
             {
-                lastsrot--;
+                lastSlash--;
             }
             StringBuilder sb = new StringBuilder("");
-            int last = lastsrot;
+            int last = lastSlash;
             int lastEntryLen = 0;
             sb.Append(sOutputFilename[0]);
             for (int i = 1; i <= last; i++)
@@ -909,17 +909,17 @@ namespace Velneto.RISr2.Datastore
             return sb.Append(@"\").Append(fn).ToString();
         }
 
-        private static string CompressFileName(string p)
+        private static string CompressFileName(string fileName)
         {
-            string ext = Path.GetExtension(p);
-            p = p.Substring(0, p.Length - ext.Length);
+            string ext = Path.GetExtension(fileName);
+            fileName = fileName.Substring(0, fileName.Length - ext.Length);
 
-            string Currbest = p;
-            int currbestlen = p.Length;
+            string Currbest = fileName;
+            int currbestlen = fileName.Length;
             for (int k = 4; k < 10; k++)
             {
 
-                string b = CompressString(p, 1);
+                string b = CompressString(fileName, 1);
                 if (b.Length < currbestlen)
                 {
                     currbestlen = b.Length;
@@ -930,10 +930,10 @@ namespace Velneto.RISr2.Datastore
             return Currbest + "." + ext;
         }
 
-        private static string CompressString(string p, int p_2)
+        private static string CompressString(string fileName, int p_2)
         {
-            string strToCompress = p.ToString().ToUpper();
-            int lenlen = p.Length + 1;
+            string strToCompress = fileName.ToString().ToUpper();
+            int previousLength = fileName.Length + 1;
             int Charcode = (int)'a';
             int round = 0;
             Dictionary<int, string> lookup = new Dictionary<int, string>();
@@ -941,7 +941,7 @@ namespace Velneto.RISr2.Datastore
 
             // keep fixing the text until we can't compress it any more
             // using beter charcodes duplicates as we go
-            while (lenlen > strToCompress.Length && Charcode < 'z')
+            while (previousLength > strToCompress.Length && Charcode < 'z')
             {
                 if (round > 1)
                 {
@@ -951,7 +951,7 @@ namespace Velneto.RISr2.Datastore
                 {
                     slidingwindows = 3;
                 }
-                lenlen = strToCompress.Length;
+                previousLength = strToCompress.Length;
                 for (int sequencestart = 0; sequencestart < strToCompress.Length - slidingwindows; sequencestart++)
                 {
 
@@ -968,7 +968,7 @@ namespace Velneto.RISr2.Datastore
             }
             if (round <= 1)
             {
-                return p;
+                return fileName;
             }
             string addcode = GetUniqueLowerCaseLetters(strToCompress);
             for (int i = 0; i < addcode.Length; i++)
@@ -1047,7 +1047,7 @@ namespace Velneto.RISr2.Datastore
                     {
                         if (tBackgroundEncrypt == null)
                         {
-                            tBackgroundEncrypt = new Thread(new ThreadStart(BackGroundEncryp));
+                            tBackgroundEncrypt = new Thread(new ThreadStart(BackgroundEncrypt));
                             tBackgroundEncrypt.Start();
                         }
                     }

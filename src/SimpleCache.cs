@@ -314,9 +314,9 @@ namespace CacheImplementation
             }
             if (EncryptedDataStore.Exists(index))
             {
-                long v = 0;
+                long size = 0;
 
-                t = EncryptedDataStore.ReadEncFile(index, out v);
+                t = EncryptedDataStore.ReadEncFile(index, out size);
                 // A value read back from the file store is pushed into the in-memory tiers, so
                 // later reads skip the file.
                 StoreInIsolatedStorage(index, t);
@@ -564,11 +564,11 @@ namespace CacheImplementation
             else if (value is System.Data.DataSet)
             {
                 DataSet wDataSet = (DataSet)value;
-                object oldValue2 = prevListen[index];
-                WeakReference wr2 = oldValue2 as WeakReference;
-                if (wr2 != null && wr2.IsAlive)
+                object oldValue = prevListen[index];
+                WeakReference oldReference = oldValue as WeakReference;
+                if (oldReference != null && oldReference.IsAlive)
                 {
-                    DataSet oldDs = wr2.Target as DataSet;
+                    DataSet oldDs = oldReference.Target as DataSet;
 
                     // The same DataSet stored again keeps its handlers.
                     if (oldDs != null && oldDs == wDataSet)
@@ -728,8 +728,8 @@ namespace CacheImplementation
                         
                             //We shouldn't be reading anything off of the disk after this point (file all in memory)
                             EncryptedDataStore.LoadAllEncryptedFileToList();
-                            long wv;
-                            object memCacheObj = EncryptedDataStore.ReadEncFile("memCache.NeverExpire", out wv);
+                            long size;
+                            object memCacheObj = EncryptedDataStore.ReadEncFile("memCache.NeverExpire", out size);
                             if (memCacheObj != null)
                             {
                                 // Anything other than a Dictionary<string, object> is ignored, and
@@ -760,9 +760,9 @@ namespace CacheImplementation
             return instance;
         }
 
-        public object GetData(string p)
+        public object GetData(string key)
         {
-            return this[p];
+            return this[key];
         }
 
         /// <summary>
@@ -833,16 +833,16 @@ namespace CacheImplementation
 
         public ArrayList GetAllKeys()
         {
-            var so = new ArrayList(); 
+            var keys = new ArrayList(); 
             lck.EnterReadLock();
             try
             {
                 
                     // The list holds never-expire keys and file-store keys. Entries only in the
                     // enterprise cache are not listed, and a key in both tiers can appear twice.
-                    so.AddRange(memCacheForObjectsThatNeverExpire.Keys);
-                    so.AddRange(EncryptedDataStore.GetAllKeys());
-                return so;
+                    keys.AddRange(memCacheForObjectsThatNeverExpire.Keys);
+                    keys.AddRange(EncryptedDataStore.GetAllKeys());
+                return keys;
             }
             finally
             {
@@ -851,14 +851,14 @@ namespace CacheImplementation
             
         }
 
-        public void RemoveAllThatStartWith(string p, params object[] toExclude)
+        public void RemoveAllThatStartWith(string prefix, params object[] toExclude)
         {
             List<string> excluded = new List<string>();
             // Every excluded item must be a string, or the foreach cast throws
             // InvalidCastException.
-            foreach (string ex in toExclude)
+            foreach (string excludedKey in toExclude)
             {
-                excluded.Add(ex);
+                excluded.Add(excludedKey);
             }
             // The keys are collected under a read lock that is released before the write lock is
             // taken. A key added in between is not removed.
@@ -866,15 +866,15 @@ namespace CacheImplementation
             lck.EnterWriteLock();
             try
             {
-                foreach (var ex in all)
+                foreach (var key in all)
                 {
                     // A null key would throw at this ToString call, before the null check on the
                     // next line.
-                    if (excluded.Contains(ex.ToString()))
+                    if (excluded.Contains(key.ToString()))
                         continue;
-                    if (ex != null && ex.ToString().StartsWith(p))
+                    if (key != null && key.ToString().StartsWith(prefix))
                     {
-                        Remove(ex.ToString(),true);
+                        Remove(key.ToString(),true);
                     }
                 }
             }
