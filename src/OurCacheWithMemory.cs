@@ -135,7 +135,7 @@ namespace CacheImplementation
 
 
             long sinceNowWasSet = Stopwatch.GetTimestamp() - Ticks;
-            if (sinceNowWasSet > 0.8 * (double)System.Diagnostics.Stopwatch.Frequency)
+            if (sinceNowWasSet > 0.8 * Stopwatch.Frequency)
             {
                 Ticks = Stopwatch.GetTimestamp();
                 Now = DateTime.Now;
@@ -199,7 +199,7 @@ namespace CacheImplementation
                         if (ht.Count == 0 || time < n)
                         {
                             // get rid of the inworking
-                            foreach (object data in ((Hashtable)ObjectsByExpiryTimeStamp[time]).Keys)
+                            foreach (object data in ht.Keys)
                             {
                                 whichLongTheObjectIsAlreadyIn.Remove(data);
                             }
@@ -280,7 +280,7 @@ namespace CacheImplementation
                     {
                         // someone corrupted the file system cache..
                         // remove the others... this will break them in other threads - but they will figure it out later...
-                        IsolatedStorageFile store = IsolatedStorageFile.GetStore(GetIsolatedStorageScope(), (Type)null, (Type)null);
+                        IsolatedStorageFile store = IsolatedStorageFile.GetStore(GetIsolatedStorageScope(), null, null);
                         PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
                             ?? store.GetType().GetProperty("Root", BindingFlags.NonPublic | BindingFlags.Instance); // Mono names it Root
                         string path = propInfo.GetValue(store, null) as string;
@@ -335,7 +335,7 @@ namespace CacheImplementation
                 // Check the configuration
                 string ignore = ConfigurationManager.AppSettings["IgnoreRoamingCache"];
                 bool ignoreValue;
-                if (!String.IsNullOrEmpty(ignore) && Boolean.TryParse(ignore, out ignoreValue) && ignoreValue == true)
+                if (!String.IsNullOrEmpty(ignore) && Boolean.TryParse(ignore, out ignoreValue) && ignoreValue)
                 {
                     // If true, ignore Roaming
                     ignoreRoaming = true;
@@ -366,11 +366,10 @@ namespace CacheImplementation
             {
                 return;
             }
-            string path = cacheDir;
             string origdir = Directory.GetCurrentDirectory();
             try
             {
-                Directory.SetCurrentDirectory(path + "..\\..\\");
+                Directory.SetCurrentDirectory(cacheDir + "..\\..\\");
                 foreach (string s in Directory.GetFiles(".", "*.*", System.IO.SearchOption.AllDirectories))
                 {
                     if (!s.ToLower().EndsWith("info.cshdat"))  // We already cleared the cache info (user GUID - mixing it up will result in strange behavior)
@@ -414,7 +413,7 @@ namespace CacheImplementation
             {
                 var scope = OurCacheManager.GetIsolatedStorageScope();
 
-                IsolatedStorageFile store = IsolatedStorageFile.GetStore(scope, (Type)null, (Type)null);
+                IsolatedStorageFile store = IsolatedStorageFile.GetStore(scope, null, null);
                 PropertyInfo propInfo = store.GetType().GetProperty("RootDirectory", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy)
                     ?? store.GetType().GetProperty("Root", BindingFlags.NonPublic | BindingFlags.Instance); // Mono names it Root
                 string path = propInfo.GetValue(store, null) as string;
@@ -458,8 +457,7 @@ namespace CacheImplementation
             {
                 // GetEntryAssembly() returns incorrectly application exe in debug mode for VSTO,
                 // so the executing assembly gives the true current version.
-                var versionString = string.Format("App:{0}.Version:{1}", Application.ProductName, Assembly.GetExecutingAssembly().GetName().Version);
-                return versionString;
+                return string.Format("App:{0}.Version:{1}", Application.ProductName, Assembly.GetExecutingAssembly().GetName().Version);
             }
             catch
             {
@@ -736,8 +734,7 @@ namespace Velneto.RISr2.Datastore
 
                         binaryFormatter.Serialize(memoryStream, value);
                         byte[] bytearrayinput = memoryStream.ToArray();
-                        long llen = bytearrayinput.Length;
-                        if(llen > 500)
+                        if(bytearrayinput.Length > 500)
                         {
                             DoEncryptByteArray(bytearrayinput, (string)items[1], (string)items[2]);
                         }
@@ -867,15 +864,14 @@ namespace Velneto.RISr2.Datastore
                 lastSlash--;
             }
             StringBuilder sb = new StringBuilder("");
-            int last = lastSlash;
             int lastEntryLen = 0;
             sb.Append(sOutputFilename[0]);
-            for (int i = 1; i <= last; i++)
+            for (int i = 1; i <= lastSlash; i++)
             {
                 bool KeepChar = true;
                 if (sOutputFilename[i] == '\\')
                 {
-                    if (i < last - 4
+                    if (i < lastSlash - 4
                         && sOutputFilename[i + 1] == '.'
                         && sOutputFilename[i + 2] == '.'
                         && sOutputFilename[i + 3] == '\\')
@@ -932,9 +928,9 @@ namespace Velneto.RISr2.Datastore
 
         private static string CompressString(string fileName, int p_2)
         {
-            string strToCompress = fileName.ToString().ToUpper();
+            string strToCompress = fileName.ToUpper();
             int previousLength = fileName.Length + 1;
-            int Charcode = (int)'a';
+            int Charcode = 'a';
             int round = 0;
             Dictionary<int, string> lookup = new Dictionary<int, string>();
             int slidingwindows = 8;
@@ -982,10 +978,9 @@ namespace Velneto.RISr2.Datastore
         private static string GetUncompressed(string item, Dictionary<int, string> lookup)
         {
             string ret = "";
-            string thisitem = item;
-            for (int i = 0; i < thisitem.Length; i++)
+            for (int i = 0; i < item.Length; i++)
             {
-                char c = thisitem[i];
+                char c = item[i];
                 if (Char.IsLower(c))
                 {
                     ret += GetUncompressed(lookup[c], lookup);
@@ -1001,10 +996,9 @@ namespace Velneto.RISr2.Datastore
         private static string GetUniqueLowerCaseLetters(string strToCompress)
         {
             string ret = "";
-            string mine = strToCompress;
-            for (int i = 0; i < mine.Length; i++)
+            for (int i = 0; i < strToCompress.Length; i++)
             {
-                char c = mine[i];
+                char c = strToCompress[i];
                 if (Char.IsLower(c) && !ret.Contains(c.ToString()))
                 {
                     ret += c.ToString();
@@ -1145,7 +1139,6 @@ namespace Velneto.RISr2.Datastore
         internal static void Remove(object key)
         {
             string path = GetPath();
-            string theKey = key.ToString().Length.ToString() + key;
             WaitUntilAllCacheWritingIsFinished(); // a queued write would bring the file back
 
             lock (GetLockObject(path + key + ".cshdat"))

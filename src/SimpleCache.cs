@@ -234,9 +234,7 @@ namespace CacheImplementation
             }
             finally
             {
-                {
-                    lck.ExitWriteLock();
-                }
+                lck.ExitWriteLock();
             }
         }
 
@@ -390,10 +388,9 @@ namespace CacheImplementation
 
             if (wCache == null)
                 return;
-            object obj = value;
 
             // Storing null deletes the key from every tier. Nothing new is stored.
-            if (obj == null)
+            if (value == null)
             {
                 //--if it exists with nulls from before then do clean it out
                 if (Contains(index, true))
@@ -401,14 +398,14 @@ namespace CacheImplementation
                     Remove(index,true);
                 }
             }
-            if (obj != null)
+            if (value != null)
             {
                 // Keys ending in R2I_CACHE_SUFFIX never go to the never-expire dictionary or the
                 // encrypted file store. Those values live only in the in-memory tiers.
                 if (((value is string && ((string)value).Length < MAX_SMALL_OBJECT_SIZE) || (value is DateTime)) &&
                     !index.ToString().EndsWith(R2I_CACHE_SUFFIX))
                 {
-                    UpdateMemCache(index, obj);
+                    UpdateMemCache(index, value);
                 }
                 else
                 {
@@ -420,7 +417,7 @@ namespace CacheImplementation
                     // cannot shadow the new large value in Get.
                     if (memCacheForObjectsThatNeverExpire.ContainsKey(index.ToString()))
                         UpdateMemCache(index, null);
-                    StoreInIsolatedStorage(index, obj);
+                    StoreInIsolatedStorage(index, value);
 
                 }
 
@@ -823,7 +820,7 @@ namespace CacheImplementation
                 wCache.Add(wCacheID, o, cacheItemPriority, (ICacheItemRefreshAction)p, absoluteTime);
                 inMemoryCopyOfMSCache[wCacheID] = o;
                 // Setting the timestamp lets Get serve the in-memory copy for the next 50 seconds.
-                lastObjectAccess[wCacheID.ToString()] = DateTime.Now;
+                lastObjectAccess[wCacheID] = DateTime.Now;
             }
             finally
             {
