@@ -358,7 +358,7 @@ namespace CacheImplementation
         /// In the case of DataTables, we keep a cache in memory of all tables loaded and also a cache of a 
         /// binary format which will be used instead of loading from the XML
         /// </summary>
-        /// <param name="wIndex">accession code to get the value assigned when stored.</param>
+        /// <param name="index">accession code to get the value assigned when stored.</param>
         /// <returns>
         /// null if not found
         /// </returns>
@@ -373,7 +373,7 @@ namespace CacheImplementation
         /// "ObjectInfo.DataDictionary.DataDictionaryTable" is used for passing DataTables and DataSets
         /// from the user Interface. (see below where looking for this accession code)
         /// </summary>
-        /// <param name="wIndex">the index being assigned</param>
+        /// <param name="index">the index being assigned</param>
         /// <param name="value">the object being stored. This object (if it is a DataTable) can be retrieved via the same index using the FillTable call with a User Interface</param>
         /// <seealso cref="StringCollection"/>
         /// <seealso cref="Velneto.CaptureContext.UI.FillTable(String,DataTable)method"/>
@@ -429,7 +429,7 @@ namespace CacheImplementation
         /// "ObjectInfo.DataDictionary.DataDictionaryTable" is used for passing DataTables and DataSets
         /// from the user Interface. (see below where looking for this accession code)
         /// </summary>
-        /// <param name="wIndex">the index being assigned</param>
+        /// <param name="index">the index being assigned</param>
         /// <param name="value">the object being stored. This object (if it is a DataTable) can be retrieved via the same index using the FillTable call with a User Interface</param>
         /// <seealso cref="StringCollection"/>
         /// <seealso cref="Velneto.CaptureContext.UI.FillTable(String,DataTable)method"/>
@@ -500,7 +500,7 @@ namespace CacheImplementation
         /// <summary>
         /// stores to the M$ cache and the Encrypted cache
         /// </summary>
-        /// <param name="key"></param>
+        /// <param name="index"></param>
         /// <param name="v"></param>
         private void StoreInIsolatedStorage(object index, object v)
         {
